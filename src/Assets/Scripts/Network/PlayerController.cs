@@ -1,5 +1,4 @@
 using System.Collections;
-using Core.Camera;
 using UnityEngine;
 using Mirror;
 using UnityEngine.InputSystem;

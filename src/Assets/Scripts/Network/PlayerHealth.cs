@@ -24,6 +24,8 @@ public class PlayerHealth : NetworkBehaviour
 
     private void OnIsDeadChanged(bool oldValue, bool newValue)
     {
+        if (newValue)
+            _playerController.TriggerRagdoll();
     }
 
     #region Health functions
