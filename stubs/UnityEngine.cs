@@ -11,7 +11,16 @@ namespace UnityEngine;
 public class Object
 {
     public string name;
-    public static implicit operator bool(Object o) => !(o is null);
+    internal bool destroyed;
+    // As in Unity, a destroyed object equals null.
+    public static implicit operator bool(Object o) => !(o is null) && !o.destroyed;
+    public static bool operator ==(Object a, Object b) => a ? ReferenceEquals(a, b) : !b;
+    public static bool operator !=(Object a, Object b) => !(a == b);
+    public static void Destroy(Object obj)
+    {
+        obj.destroyed = true;
+        Engine.Objects.Remove(obj as GameObject);
+    }
     public static T FindFirstObjectByType<T>() where T : Object =>
         Engine.ActiveComponents().OfType<T>().FirstOrDefault();
 }
@@ -19,7 +28,8 @@ public class Object
 public class GameObject : Object
 {
     internal readonly List<Component> components = new();
-    public Transform transform { get; }
+    private readonly Transform _transform;
+    public Transform transform => destroyed ? throw new InvalidOperationException($"{name} has been destroyed") : _transform;
     public int layer;
     public bool activeSelf { get; private set; } = true;
     public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -27,7 +37,7 @@ public class GameObject : Object
     public GameObject(string name)
     {
         this.name = name;
-        components.Add(transform = new Transform { gameObject = this });
+        components.Add(_transform = new Transform { gameObject = this });
         Engine.Objects.Add(this);
     }
     public T AddComponent<T>() where T : Component, new()

@@ -110,12 +110,18 @@ public class PlayerJobTests
     public void DragTethersTheCratePullsItBackBeyondEightyPercentAndReleases()
     {
         var crate = _scene.Crate.GetComponent<Rigidbody>();
+        _scene.Key.AddComponent<DraggableItem>();
+        AimAt(-2, 0);
+        Input.PressKey(KeyCode.F);
         AimAt(2, 0);
         Input.PressKey(KeyCode.F);
+        Frames(1);
+        Input.PressKey(KeyCode.F);
         Frames(20);
-        Assert.That(_scene.Line.enabled && _scene.Line.GetPosition(1) == crate.transform.position);
+        Assert.That(_scene.Line.enabled && _scene.Line.positionCount == 5 && _scene.Line.GetPosition(3) == crate.transform.position, "each tethered once");
         Assert.That(crate.linearVelocity, Is.EqualTo(Vector3.zero), "no pull within 80% of the max distance");
 
+        UnityEngine.Object.Destroy(_scene.Key);
         _scene.Aim.Release();
         _scene.Move.SetValue(new Vector2(-1, 0));
         Frames(60);
@@ -224,6 +230,17 @@ public class PlayerJobTests
         _scene.Coin.transform.position = new Vector3(0, 0, 3.5f);
         Frames(15);
         Assert.That(_scene.Interaction.closestTarget, Is.Null, "one behind, one beyond the radius");
+    }
+
+    [Test]
+    public void TheRemotePlayersCopyIgnoresTheSharedInput()
+    {
+        Frames(1);
+        typeof(Mirror.NetworkBehaviour).GetProperty("isLocalPlayer").SetValue(Controller, false);
+        _scene.Aim.Press();
+        _scene.Crouch.Press();
+        Frames(1);
+        Assert.That((Controller.CurrentMoveState, Controller.CurrentPostureState), Is.EqualTo((MoveState.Free, PostureState.Standing)));
     }
 
     [Test]

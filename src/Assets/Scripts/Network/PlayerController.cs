@@ -462,32 +462,32 @@ public class PlayerController : NetworkBehaviour
         
         private void OnAimStart(InputAction.CallbackContext obj)
         {
-            if (!canMove) return;
+            if (!isLocalPlayer || !canMove) return;
             _isAiming = true;
         }
         private void OnAimEnd(InputAction.CallbackContext obj)
         {
-            if (!canMove) return;
+            if (!isLocalPlayer || !canMove) return;
             _isAiming = false;
         }
         private void OnCrouchStart(InputAction.CallbackContext obj)
         {
-            if (!canMove) return;
+            if (!isLocalPlayer || !canMove) return;
             _isCrouching = true;
         }
         private void OnCrouchEnd(InputAction.CallbackContext obj)
         {
-            if (!canMove) return;
+            if (!isLocalPlayer || !canMove) return;
             _isCrouching = false;
         }
         private void OnThrow(InputAction.CallbackContext obj)
         {
-            if(CurrentActionState == ActionState.Idle && CurrentMoveState == MoveState.Aiming)
+            if(isLocalPlayer && CurrentActionState == ActionState.Idle && CurrentMoveState == MoveState.Aiming)
                 TransitionToActionState(ActionState.Throw);
         }
         private void OnKick(InputAction.CallbackContext obj)
         {
-            if(CurrentActionState == ActionState.Idle && CurrentMoveState == MoveState.Aiming)
+            if(isLocalPlayer && CurrentActionState == ActionState.Idle && CurrentMoveState == MoveState.Aiming)
                 TransitionToActionState(ActionState.Kick);
         }
 

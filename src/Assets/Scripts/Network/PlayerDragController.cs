@@ -61,7 +61,7 @@ public class PlayerDragController : NetworkBehaviour
             foreach (var draggableGameObject in _currentDraggedObjects)
             {
                 if (draggableGameObject == null)
-                    return;
+                    continue;
                 
                 Rigidbody objectRB = draggableGameObject.GetComponent<Rigidbody>();
                 
@@ -87,7 +87,7 @@ public class PlayerDragController : NetworkBehaviour
             for (int i = 0; i < _currentDraggedObjects.Count; i++)
             {
                 var indexBasedOne = 1 + i * 2;
-                linePositions[indexBasedOne] = _currentDraggedObjects[i].transform.position;
+                linePositions[indexBasedOne] = _currentDraggedObjects[i] ? _currentDraggedObjects[i].transform.position : linePositions[0];
                 linePositions[indexBasedOne + 1] = linePositions[0];
             }
             
@@ -100,7 +100,8 @@ public class PlayerDragController : NetworkBehaviour
     [Command(requiresAuthority = false)]
     void CmdAttachObject(GameObject draggableGameObject)
     {
-        _currentDraggedObjects.Add(draggableGameObject);
+        if (!_currentDraggedObjects.Contains(draggableGameObject))
+            _currentDraggedObjects.Add(draggableGameObject);
         RpcUpdateDraggedObjects(_currentDraggedObjects);
     }
     [Command(requiresAuthority = false)]

@@ -30,7 +30,7 @@ public class PlayerHealth : NetworkBehaviour
 
     #region Health functions
 
-        [Command(requiresAuthority = false)]
+        [Command]
         private void CmdPlayerDie()
         {
             isDead = true;
