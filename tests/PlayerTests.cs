@@ -6,7 +6,7 @@ using UnityEngine;
 using static PlayerController;
 
 // Each test loads the scene through the start's own code, then plays it as a player would: input actions, keys, mouse, frames.
-public class PlayerJobTests
+public class PlayerTests
 {
     private PlayerScene _scene;
     private PlayerController Controller => _scene.Controller;
