@@ -86,9 +86,9 @@ public class PlayerDragController : NetworkBehaviour
 
             for (int i = 0; i < _currentDraggedObjects.Count; i++)
             {
-                var indexBasedOne = 1 + i * 2;
-                linePositions[indexBasedOne] = _currentDraggedObjects[i] ? _currentDraggedObjects[i].transform.position : linePositions[0];
-                linePositions[indexBasedOne + 1] = linePositions[0];
+                var pointIndex = 1 + i * 2;
+                linePositions[pointIndex] = _currentDraggedObjects[i] ? _currentDraggedObjects[i].transform.position : linePositions[0];
+                linePositions[pointIndex + 1] = linePositions[0];
             }
             
             lineRenderer.positionCount = drawingPoints;
